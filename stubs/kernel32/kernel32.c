@@ -1,15 +1,14 @@
 /*
- * Stand-in for Windows' kernel32 CreateHardLink, for running the installer's
- * tests under Mono on Linux, where kernel32.dll does not exist. Not part of the
- * program: loaded into the test host with LD_PRELOAD.
+ * Yerine geçen (stand-in): Windows'un kernel32 CreateHardLink işlevi. Linux'ta Mono
+ * altında kernel32.dll yoktur; testlerde LD_PRELOAD ile yüklenir. Programın parçası değildir.
  *
- * Build: gcc -shared -fPIC -o stubs/kernel32/libkernel32.so stubs/kernel32/kernel32.c
+ * Derleme: gcc -shared -fPIC -o stubs/kernel32/libkernel32.so stubs/kernel32/kernel32.c
  */
 #include <stdint.h>
 #include <stdlib.h>
 #include <unistd.h>
 
-/* UTF-16 (as CharSet.Unicode hands it over) to a new UTF-8 string. */
+/* CharSet.Unicode ile gelen UTF-16 yolu yeni bir UTF-8 dizgeye çevirir. */
 static char *utf8(const uint16_t *s)
 {
     size_t n = 0;
@@ -57,7 +56,7 @@ static char *utf8(const uint16_t *s)
     return out;
 }
 
-/* Links lpFileName to lpExistingFileName; 1 on success, 0 on failure. */
+/* lpFileName, lpExistingFileName'e sabit bağlantı olur; başarıda 1, başarısızlıkta 0. */
 int CreateHardLink(const uint16_t *lpFileName, const uint16_t *lpExistingFileName, void *lpSecurityAttributes)
 {
     (void)lpSecurityAttributes;
