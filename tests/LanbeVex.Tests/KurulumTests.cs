@@ -68,8 +68,7 @@ namespace LanbeVex.Tests
         public async Task YarimKalan_TamYeniKullanilirBozukSilinir()
         {
             Manifest m = Yayinla("1.0", Dosyalar("1"));
-            string kaynak = Path.Combine(Kanal, "1.0", "dosyalar");
-            Kopyala(kaynak, Yeni);
+            Yaz(Yeni, Dosyalar("1"));
 
             KurulumMotoru.Sonuc s = await Kur(m);
             Assert.Equal(3, s.YenidenKullanilan);
@@ -77,7 +76,7 @@ namespace LanbeVex.Tests
             Assert.Equal("exe 1", Kurulu(KurulumMotoru.ExeAdi));
 
             Directory.Delete(Launcher, true);
-            Kopyala(kaynak, Yeni);
+            Yaz(Yeni, Dosyalar("1"));
             File.WriteAllText(Path.Combine(Yeni, "WeltaniaLauncher.dll"), "DLL");
             s = await Kur(m);
             Assert.True(s.ZipKullanildi);
@@ -140,16 +139,6 @@ namespace LanbeVex.Tests
                 Sha256 = KurulumMotoru.Sha256Dosya(exe),
                 Size = new FileInfo(exe).Length,
             };
-        }
-
-        private static void Kopyala(string kaynak, string hedef)
-        {
-            foreach (string dosya in Directory.GetFiles(kaynak, "*", SearchOption.AllDirectories))
-            {
-                string yeni = hedef + dosya.Substring(kaynak.Length);
-                Directory.CreateDirectory(Path.GetDirectoryName(yeni));
-                File.Copy(dosya, yeni);
-            }
         }
     }
 }
