@@ -34,7 +34,7 @@ namespace LanbeVex
         {
             public string Kok { get; set; } = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WELTANIA");
-            public string KanalOnEki { get; set; } = "https://updates.example/launcher/";
+            public string KanalOnEki { get; set; } = GuncellemeImzasi.KanalOnEki;
             public bool HttpsZorunlu { get; set; } = true;
             // Açıkken kayıtlı zaman damgasıyla hızlı kabul atlanır; her kurulu dosya baştan okunur.
             public bool TamDogrulama { get; set; }
