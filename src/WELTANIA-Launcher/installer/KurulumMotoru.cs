@@ -7,6 +7,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -162,7 +163,7 @@ namespace LanbeVex
             return Path.Combine(kok, yol.Replace('/', Path.DirectorySeparatorChar));
         }
 
-        public async Task<Sonuc> KurAsync(Manifest m, System.Threading.CancellationToken ct)
+        public async Task<Sonuc> KurAsync(Manifest m, CancellationToken ct)
         {
             if (!m.Guvenilir(_a.KanalOnEki, _a.HttpsZorunlu))
             {
@@ -185,7 +186,7 @@ namespace LanbeVex
             {
                 throw new InvalidOperationException("Dosya listesi doğrulanamadı.");
             }
-            Liste liste = ListeCozumle(System.Text.Encoding.UTF8.GetString(ham), m.LatestVersion)
+            Liste liste = ListeCozumle(Encoding.UTF8.GetString(ham), m.LatestVersion)
                 ?? throw new InvalidOperationException("Dosya listesi geçersiz.");
 
             var sonuc = new Sonuc { ListeDosya = liste.Dosyalar.Count };
@@ -279,7 +280,7 @@ namespace LanbeVex
                     // Parçalı geçişte dosyalar staging'e girmeden dijestle denetlendi; burada yalnız boyut denetlenir.
                     // Zip yolunda her dosya baştan sona okunur.
                     HashSet<string> dogrulanmis = sonuc.ZipKullanildi ? null : new HashSet<string>(
-                        System.Linq.Enumerable.Select(liste.Dosyalar, f => f.Yol), StringComparer.OrdinalIgnoreCase);
+                        liste.Dosyalar.Select(f => f.Yol), StringComparer.OrdinalIgnoreCase);
                     await Task.Run(() => KlasoruDogrula(YeniKlasor, liste, dogrulanmis), ct);
                 }
                 catch
@@ -307,7 +308,7 @@ namespace LanbeVex
             return sonuc;
         }
 
-        private async Task<long> ZipIleKurAsync(Manifest m, Liste liste, System.Threading.CancellationToken ct)
+        private async Task<long> ZipIleKurAsync(Manifest m, Liste liste, CancellationToken ct)
         {
             string zip = Path.Combine(_a.Kok, "Launcher-" + m.LatestVersion + ".zip.indiriliyor");
             try
@@ -360,7 +361,7 @@ namespace LanbeVex
         }
 
         // Kullanılabilir kurulu dosyalar staging'e bağlanır ya da kopyalanır; yalnız eksik dosyalar tek tek indirilir.
-        private async Task<long> ParcaIleKurAsync(Manifest m, Liste liste, List<ListeDosyasi> eksik, HashSet<string> kullanilabilir, Sonuc sonuc, System.Threading.CancellationToken ct)
+        private async Task<long> ParcaIleKurAsync(Manifest m, Liste liste, List<ListeDosyasi> eksik, HashSet<string> kullanilabilir, Sonuc sonuc, CancellationToken ct)
         {
             _a.Durum("Mevcut dosyalar bağlanıyor...", 12, null);
             await Task.Run(() =>
@@ -403,7 +404,7 @@ namespace LanbeVex
                 ct.ThrowIfCancellationRequested();
                 string hedef = YerelYol(YeniKlasor, f.Yol);
                 Directory.CreateDirectory(Path.GetDirectoryName(hedef));
-                string url = m.TabanUrl + string.Join("/", System.Linq.Enumerable.Select(f.Yol.Split('/'), Uri.EscapeDataString));
+                string url = m.TabanUrl + string.Join("/", f.Yol.Split('/').Select(Uri.EscapeDataString));
                 // Geçici dosyaya indirilir; boyut ve dijest tutmadan staging'e girmez.
                 string gecici = hedef + ".indiriliyor";
                 await IndirDosyayaAsync(url, gecici, f.Boyut, ct, null, 0, 0);
@@ -629,7 +630,7 @@ namespace LanbeVex
             }
         }
 
-        private async Task<Sonuc> TekDosyaKurAsync(Manifest m, System.Threading.CancellationToken ct)
+        private async Task<Sonuc> TekDosyaKurAsync(Manifest m, CancellationToken ct)
         {
             Sonuc sonuc = new Sonuc { TekDosya = true, ListeDosya = 1 };
             Directory.CreateDirectory(KuruluKlasor);
@@ -668,7 +669,7 @@ namespace LanbeVex
             return new HttpClient { Timeout = _a.IndirmeZamanAsimi };
         }
 
-        private async Task<byte[]> IndirBellegeAsync(string adres, long enCok, System.Threading.CancellationToken ct)
+        private async Task<byte[]> IndirBellegeAsync(string adres, long enCok, CancellationToken ct)
         {
             AdresDenetle(adres);
             using (HttpClient http = Http())
@@ -693,7 +694,7 @@ namespace LanbeVex
             }
         }
 
-        private async Task IndirDosyayaAsync(string adres, string hedef, long beklenen, System.Threading.CancellationToken ct, string etiket, int bandBas, int bandSon)
+        private async Task IndirDosyayaAsync(string adres, string hedef, long beklenen, CancellationToken ct, string etiket, int bandBas, int bandSon)
         {
             AdresDenetle(adres);
             using (HttpClient http = Http())
@@ -756,7 +757,7 @@ namespace LanbeVex
             }
         }
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool CreateHardLink(string lpFileName, string lpExistingFileName, IntPtr lpSecurityAttributes);
     }
 }
