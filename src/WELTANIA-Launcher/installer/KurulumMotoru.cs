@@ -230,8 +230,8 @@ namespace LanbeVex
             }
 
             // Kurulu klasörde listede olmayan fazlalık dosya varsa kurulum güncel sayılmaz.
-            bool dizinTemiz = kuruluVar && FazlalikVar(KuruluKlasor, liste);
-            if (eksik.Count == 0 && !dizinTemiz && KuruluSurum() == m.LatestVersion)
+            bool fazlalikVar = kuruluVar && FazlalikVar(KuruluKlasor, liste);
+            if (eksik.Count == 0 && !fazlalikVar && KuruluSurum() == m.LatestVersion)
             {
                 sonuc.ZatenGuncel = true;
                 sonuc.YenidenKullanilan = liste.Dosyalar.Count;
@@ -433,7 +433,7 @@ namespace LanbeVex
 
         public static void KlasoruDogrula(string klasor, Liste liste, HashSet<string> dogrulanmis)
         {
-            HashSet<string> ozlukler = new HashSet<string>(liste.Dosyalar.Select(f => f.Yol), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> yollar = new HashSet<string>(liste.Dosyalar.Select(f => f.Yol), StringComparer.OrdinalIgnoreCase);
             foreach (ListeDosyasi f in liste.Dosyalar)
             {
                 string yol = YerelYol(klasor, f.Yol);
@@ -446,7 +446,7 @@ namespace LanbeVex
             foreach (string dosya in Directory.EnumerateFiles(klasor, "*", SearchOption.AllDirectories))
             {
                 string goreli = dosya.Substring(klasor.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Replace('\\', '/');
-                if (!ozlukler.Contains(goreli))
+                if (!yollar.Contains(goreli))
                 {
                     File.Delete(dosya);
                 }
@@ -456,11 +456,11 @@ namespace LanbeVex
         // Klasörde listede olmayan bir dosya kalmış mı?
         public static bool FazlalikVar(string klasor, Liste liste)
         {
-            HashSet<string> ozlukler = new HashSet<string>(liste.Dosyalar.Select(f => f.Yol), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> yollar = new HashSet<string>(liste.Dosyalar.Select(f => f.Yol), StringComparer.OrdinalIgnoreCase);
             foreach (string dosya in Directory.EnumerateFiles(klasor, "*", SearchOption.AllDirectories))
             {
                 string goreli = dosya.Substring(klasor.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Replace('\\', '/');
-                if (!ozlukler.Contains(goreli))
+                if (!yollar.Contains(goreli))
                 {
                     return true;
                 }
