@@ -115,11 +115,10 @@ namespace LanbeVex
 
         public static bool KanalAdresi(string adres, string onek, bool httpsZorunlu)
         {
-            Uri uri;
             return adres != null
                 && adres.StartsWith(onek, StringComparison.Ordinal)
                 && !adres.Contains("..")
-                && Uri.TryCreate(adres, UriKind.Absolute, out uri)
+                && Uri.TryCreate(adres, UriKind.Absolute, out Uri uri)
                 && (uri.Scheme == Uri.UriSchemeHttps
                     || (!httpsZorunlu && uri.Scheme == Uri.UriSchemeHttp
                         && uri.Host == "127.0.0.1"));

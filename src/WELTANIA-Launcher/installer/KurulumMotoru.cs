@@ -111,10 +111,8 @@ namespace LanbeVex
             {
                 Dictionary<string, object> v = new JavaScriptSerializer { MaxJsonLength = 64 * 1024 * 1024 }
                     .Deserialize<Dictionary<string, object>>(json);
-                object o;
-                object s;
-                if (v == null || !v.TryGetValue("surum", out s) || ((s == null ? null : s.ToString()) != beklenenSurum)
-                    || !v.TryGetValue("dosyalar", out o) || !(o is ArrayList d) || d.Count == 0 || d.Count > EnCokDosya)
+                if (v == null || !v.TryGetValue("surum", out object s) || s?.ToString() != beklenenSurum
+                    || !v.TryGetValue("dosyalar", out object o) || !(o is ArrayList d) || d.Count == 0 || d.Count > EnCokDosya)
                 {
                     return null;
                 }
@@ -127,15 +125,14 @@ namespace LanbeVex
                     {
                         return null;
                     }
-                    string yol = f.TryGetValue("yol", out object yDeger) ? (yDeger == null ? null : yDeger.ToString()) : null;
-                    string sha = f.TryGetValue("sha256", out object sDeger) ? (sDeger == null ? null : sDeger.ToString()) : null;
+                    string yol = f.TryGetValue("yol", out object yDeger) ? yDeger?.ToString() : null;
+                    string sha = f.TryGetValue("sha256", out object sDeger) ? sDeger?.ToString() : null;
                     if (!YolGecerli(yol) || !GuncellemeImzasi.Sha256Bicimi(sha))
                     {
                         return null;
                     }
-                    long b;
                     if (!f.TryGetValue("boyut", out object bDeger) ||
-                        !long.TryParse(bDeger == null ? null : bDeger.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out b) || b < 0)
+                        !long.TryParse(bDeger?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long b) || b < 0)
                     {
                         return null;
                     }
@@ -596,11 +593,11 @@ namespace LanbeVex
                     {
                         continue;
                     }
-                    var yol = f.TryGetValue("yol", out object yDeger) ? (yDeger == null ? null : yDeger.ToString()) : null;
-                    var sha = f.TryGetValue("sha256", out object sDeger) ? (sDeger == null ? null : sDeger.ToString()) : null;
+                    var yol = f.TryGetValue("yol", out object yDeger) ? yDeger?.ToString() : null;
+                    var sha = f.TryGetValue("sha256", out object sDeger) ? sDeger?.ToString() : null;
                     if (yol != null && sha != null && f.TryGetValue("boyut", out object bDeger) && f.TryGetValue("zaman", out object zDeger)
-                        && long.TryParse(bDeger == null ? null : bDeger.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long b)
-                        && long.TryParse(zDeger == null ? null : zDeger.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long z))
+                        && long.TryParse(bDeger?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long b)
+                        && long.TryParse(zDeger?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long z))
                     {
                         k[yol] = (sha, b, z);
                     }
@@ -622,7 +619,7 @@ namespace LanbeVex
                     return null;
                 }
                 var v = new JavaScriptSerializer { MaxJsonLength = 64 * 1024 * 1024 }.Deserialize<Dictionary<string, object>>(File.ReadAllText(KurulumYolu));
-                return v != null && v.TryGetValue("surum", out object s) ? (s == null ? null : s.ToString()) : null;
+                return v != null && v.TryGetValue("surum", out object s) ? s?.ToString() : null;
             }
             catch
             {
